@@ -59,7 +59,8 @@ namespace AutoDialog
                 File.Delete("c:\\norrimex\\ecs\\WebEcsAbort.ccs");
                 main.WriteErrorFile("Agent aborted by user", WebEcsBase.WEB_AGENT_ERROR);
                 main.WriteCaptureFile("Agent aborted by user", 2);
-                if ((driver ?? main.ieDriver) != null) (driver ?? main.ieDriver).Quit();
+                IeDriver browser = driver ?? main.ieDriver;
+                if (browser != null) browser.Quit();
                 main.WriteDoneFile();
                 Environment.Exit(1);
             }) { IsBackground = true }.Start();

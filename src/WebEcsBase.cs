@@ -142,10 +142,10 @@ namespace WebEcs
         public bool CheckForUrlNotRetrievedError(IeDriver ieDriver, string sUrl)
         {
             if (!ieDriver.CheckPageForMessage("cannot display the webpage")) return false;
-            sUrl = "URL '" + sUrl + "' was not retrieved";
-            WriteActivityFile(sUrl);
-            WriteCaptureFile(sUrl, 0);
-            WriteErrorFile(sUrl, WEB_AGENT_ERROR);
+            string sMessage = "URL '" + sUrl + "' was not retrieved";
+            WriteActivityFile(sMessage);
+            WriteCaptureFile(sMessage, 0);
+            WriteErrorFile(sMessage, WEB_AGENT_ERROR);
             return true;
         }
 

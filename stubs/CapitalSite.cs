@@ -89,10 +89,11 @@ public class CapitalSite
     {
         StringBuilder sbTables = new StringBuilder();
         CultureInfo ciDates = CultureInfo.InvariantCulture;
+        DateTime dtFrom = DateTime.ParseExact(sFrom, "MM/dd/yyyy", ciDates), dtTo = DateTime.ParseExact(sTo, "MM/dd/yyyy", ciDates);
         foreach (string sFile in Directory.GetFiles(sFolder))
         {
             DateTime dtFile = File.GetLastWriteTime(sFile).Date;
-            if (dtFile < DateTime.ParseExact(sFrom, "MM/dd/yyyy", ciDates) || dtFile > DateTime.ParseExact(sTo, "MM/dd/yyyy", ciDates)) continue;
+            if (dtFile < dtFrom || dtFile > dtTo) continue;
             sbTables.Append("<table><tr><td><a href=\"/file?name=" + Uri.EscapeDataString(Path.GetFileName(sFile)) + "\">" + WebUtility.HtmlEncode(Path.GetFileName(sFile))
                 + "</a></td><td>" + dtFile.ToString("MM/dd/yyyy", ciDates) + "</td></tr></table>");
         }
