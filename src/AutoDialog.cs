@@ -41,7 +41,6 @@ namespace AutoDialog
                 }
                 catch (Exception x)
                 {
-                    // Without Windows there are no such dialogs, and the run goes on.
                     main.WriteCaptureFile("Pop-up windows are not watched: " + x.Message, 0);
                 }
             }) { IsBackground = true }.Start();

@@ -259,11 +259,9 @@ namespace WebEcs
 
         public bool DownloadRemittanceFiles()
         {
-            // This click is outside the try block. If the link is missing, the exception leaves
-            // this method without being reported as a download error.
-            ieDriver.ClickLinkInFrame(webScript.sGetAFileFrameName, webScript.sGetAFileLinkName, true);
             try
             {
+                ieDriver.ClickLinkInFrame(webScript.sGetAFileFrameName, webScript.sGetAFileLinkName, true);
                 // The download folder is emptied before searching, so any file found there
                 // afterwards can only have come from this run.
                 EmptyFolderOfAllFiles(webScript.sDownloadDirectory);

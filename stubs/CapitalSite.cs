@@ -70,7 +70,7 @@ public class CapitalSite
         else if (sPath == "/logout" && sessions.Remove(cookie.Value)) sHtml = LoginPage("You have logged out.");
         else if (sPath == "/transfer") sHtml = "<title>File Transfer</title><frameset rows=\"60,*\"><frame name=\"menu\" src=\"/menu\"><frame name=\"main\" src=\"/main\"></frameset>";
         else if (sPath == "/menu") sHtml = "<a href=\"/logout\" target=\"_top\">Log Out</a>";
-        else if (sPath == "/main") sHtml = "<a href=\"/getafile\">Get A File</a>";
+        else if (sPath == "/main" && Directory.Exists(sFolder)) sHtml = "<a href=\"/getafile\">Get A File</a>";
         else if (sPath == "/getafile") sHtml = "<form action=\"/getafile\"><input name=\"fromDate\"><input name=\"toDate\"><select name=\"fileType\"><option>All</option>"
             + "<option>ANSI 835</option></select><input type=\"submit\" name=\"search\" value=\"Search\"></form>" + (Query("search") == "" ? "" : FileTables(Query("fromDate"), Query("toDate")));
         else if (sPath == "/file" && File.Exists(sFile))

@@ -104,10 +104,13 @@ public class CapitalMainTests : IDisposable
         Assert.Contains("Did NOT Finish Successfully", Ecs("WebEcsCapture.xml"));
     }
 
-    [Fact]
-    public void ShortDownloadDateCannotCompleteTheDownload()
+    [Theory]
+    [InlineData("031424", true)]
+    [InlineData("03142024", false)]
+    public void ShortDownloadDateOrMissingGetAFileLinkCannotCompleteTheDownload(string sDownloadFrom, bool bSiteFolder)
     {
-        RunAgent("Password=secret\r\nTransmitMode=4\r\nDownloadFrom=031424");
+        if (!bSiteFolder) Directory.Delete("site"); // the stand-in then lists no Get A File link
+        RunAgent("Password=secret\r\nTransmitMode=4\r\nDownloadFrom=" + sDownloadFrom);
         Assert.Contains("Cannot complete file download", Ecs("WebEcsError.ccs"));
     }
 
