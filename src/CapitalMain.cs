@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using AutoDialog;
-using WebEcs;
 using System.Collections;
 using System.Windows.Forms;
 
@@ -241,7 +240,6 @@ namespace WebEcs
         {
             try
             {
-                string sUrl = ieDriver.GetLocationName();
                 WriteActivityFile("Navigating to URL " + webScript.sCapitalFileTransferUrl);
                 WriteCaptureFile("Navigating to URL " + webScript.sCapitalFileTransferUrl, 0);
                 ieDriver.NavigateToUrl(webScript.sCapitalFileTransferUrl, true);
